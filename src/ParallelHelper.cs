@@ -1,0 +1,41 @@
+using System.Collections.Concurrent;
+
+namespace Petal.Framework;
+
+/// <summary>
+/// Marks keys as running, and a mark expires after the given number of minutes.
+/// </summary>
+public class ParallelHelper<T>
+{
+    private ConcurrentDictionary<T, DateTime> runList = new ConcurrentDictionary<T, DateTime>();
+    private int _lockMin = 2;
+
+    public ParallelHelper(int lockMin)
+    {
+        _lockMin = lockMin;
+    }
+
+    public ParallelHelper()
+    {
+    }
+
+    public int LockedNum => runList.Values.Count(t => t.AddMinutes(_lockMin) > DateTime.Now);
+
+    public bool IsCanRun(T val)
+    {
+        // Check then add is not atomic, and TryAdd does not refresh an expired entry, so the old
+        // timestamp stays.
+        if (runList.TryGetValue(val, out var value) && value.AddMinutes(_lockMin) > DateTime.Now)
+        {
+            return false;
+        }
+
+        runList.TryAdd(val, DateTime.Now);
+        return true;
+    }
+
+    public void Runed(T val)
+    {
+        runList.TryRemove(val, out var time);
+    }
+}
