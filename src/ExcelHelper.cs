@@ -157,9 +157,10 @@ namespace Petal.Framework
             for (int dataIndex = 0; dataIndex < data.Count; dataIndex++)
             {
                 var pasObj = JObject.FromObject(data[dataIndex]);
-                // The first column's key is looked up exactly, without the case-insensitive or
-                // dotted-path fallback used when filling cells, so those keys never merge.
-                var itemVal = pasObj[dataColList[0].Key]?.ToString() ?? ""; //第一列数据
+                // The first column's key is looked up as the cells are filled: case-insensitively,
+                // then by dotted path.
+                var key = dataColList[0].Key;
+                var itemVal = (pasObj.TryGetValue(key, StringComparison.CurrentCultureIgnoreCase, out JToken val) ? val : GetPathValue(pasObj, key))?.ToString() ?? ""; //第一列数据
                 if (dataIndex == 0)
                 {
                     firstItemVal = itemVal;
@@ -209,20 +210,20 @@ namespace Petal.Framework
         /// <returns></returns>
         private static JToken GetPathValue(JObject obj, string key)
         {
-            // Segments that are missing or not objects are skipped instead of failing, so a lookup
-            // can resolve against a shallower level; only a match on the last segment returns a
-            // value.
+            // A segment that is missing or not an object gives no value; only a match on the last
+            // segment returns a value.
             var keys = key.Split('.');
             for (var i = 0; i < keys.Length; i++)
             {
-                if (obj != null && obj.TryGetValue(keys[i], StringComparison.CurrentCultureIgnoreCase, out JToken val) && val != null)
+                if (obj == null || !obj.TryGetValue(keys[i], StringComparison.CurrentCultureIgnoreCase, out JToken val) || val == null)
                 {
-                    if (i == keys.Length - 1)
-                    {
-                        return val;
-                    }
-                    obj = val as JObject;
+                    return null;
                 }
+                if (i == keys.Length - 1)
+                {
+                    return val;
+                }
+                obj = val as JObject;
             }
 
             return null;

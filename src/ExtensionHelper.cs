@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Linq.Expressions;
 using System.Dynamic;
 using System.Linq.Dynamic.Core;
+using Newtonsoft.Json;
 
 namespace Petal.Framework;
 
@@ -86,6 +87,29 @@ public static class ExtensionHelper
 
     #region 字符串
 
+    public static bool IsNullOrEmpty(this string str)
+    {
+        return string.IsNullOrEmpty(str);
+    }
+
+    /// <summary>
+    /// 分割为整数，忽略空项："1/4/" 得到 1, 4
+    /// </summary>
+    public static List<int> IntSplit(this string str, string sep)
+    {
+        return str.Split(sep, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList();
+    }
+
+    public static string ToJoin<T>(this IEnumerable<T> list, string sep)
+    {
+        return string.Join(sep, list);
+    }
+
+    public static string ToJson(this object obj)
+    {
+        return JsonConvert.SerializeObject(obj);
+    }
+
     public static string GetValueOrDefault(this string str, string def)
     {
         return string.IsNullOrEmpty(str) ? def : str;
@@ -155,16 +179,16 @@ public static class ExtensionHelper
     #region linq 分页操作
 
     /// <summary>
-    /// Page is 1-based. TotalPages holds the requested page number, not a page count, and the list
-    /// is enumerated twice.
+    /// Page is 1-based. TotalPages is the number of pages, and the list is enumerated twice.
     /// </summary>
     public static Pager<T> ToPager<T>(this IEnumerable<T> list, int size, int page)
     {
+        var count = list.Count();
         var pager = new Pager<T>
         {
-            TotalItems = list.Count(),
+            TotalItems = count,
             Items = list.Skip((page - 1) * size).Take(size).ToList(),
-            TotalPages = page
+            TotalPages = (count + size - 1) / size
         };
         return pager;
     }

@@ -76,13 +76,13 @@ namespace Petal.Framework
             {
                 try
                 {
-                    // Opening as .xlsx first; if that fails the same stream is retried as legacy
-                    // .xls, so the stream must still be readable from where the first attempt left
-                    // it.
+                    // Opening as .xlsx first; if that fails the same stream is rewound and retried
+                    // as legacy .xls.
                     _workbook = new XSSFWorkbook(stream, false);//文件使用NPOI中的XSSFWorkbook打开文件流
                 }
                 catch (Exception v)
                 {
+                    stream.Seek(0, SeekOrigin.Begin);
                     _workbook = new HSSFWorkbook(stream);//2007版本具体到03或07的版本未知，因此用03版本，可能会出现错误
                     Console.WriteLine("尝试使用HSSFWorkbook加载文件，结果：" + v.Message);
                 }
@@ -151,8 +151,6 @@ namespace Petal.Framework
                 return null;
             }
 
-            // The validation function and the column map are not applied here, so every row ends
-            // up as a default T in the passing list.
             var data = new T();
             var result = new Result { IsSucc = true, Message = "验证成功" };
 
@@ -161,8 +159,25 @@ namespace Petal.Framework
                 result.IsSucc = true;
                 result.Message = "验证成功";
 
-                //一行数据
-                data = new T();
+                //一行数据：按列映射取值并验证，第一个失败信息写入failColName属性
+                var row = (IDictionary<string, object>)item;
+                var jobj = new JObject();
+                foreach (var col in cols)
+                {
+                    row.TryGetValue(col.Value, out var val);
+                    var check = func(col.Key, val);
+                    if (!check.IsSucc && result.IsSucc)
+                    {
+                        result.IsSucc = false;
+                        result.Message = check.Message;
+                    }
+                    jobj[col.Key] = new JValue(val);
+                }
+                if (!result.IsSucc)
+                {
+                    jobj[failColName] = result.Message;
+                }
+                data = jobj.ToObject<T>();
 
                 if (result.IsSucc)
                 {

@@ -43,7 +43,8 @@ namespace Petal.Framework
 
         private static Task BatchSave(List<HttpLog> list)
         {
-            db?.InsertBulk<HttpLog>(list);
+            // db is one NPoco Database shared by the queue's thread and the callers, so each use is locked.
+            lock (_lockObj) db?.InsertBulk<HttpLog>(list);
             return Task.CompletedTask;
         }
 
@@ -54,7 +55,7 @@ namespace Petal.Framework
                 data.Id = idgen.NextID();
                 data.Date = DateTime.Now;
                 data.Logger = _logger;
-                db.Create<ErrorLog>(data);
+                lock (_lockObj) db.Create<ErrorLog>(data);
             }
         }
 
@@ -71,7 +72,7 @@ namespace Petal.Framework
 
         public Pager<T> GetPage<T>(Para<T> para, string documentname = null) where T : class
         {
-            return db.GetPage<T>(para);
+            lock (_lockObj) return db.GetPage<T>(para);
         }
     }
 }

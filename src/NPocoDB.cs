@@ -88,7 +88,7 @@ namespace Petal.Framework
 
         protected override ColumnInfo GetColumnInfo(MemberInfo mi, Type type)
         {
-            var val = ColumnInfo.FromMemberInfo(mi);
+            var val = ColumnInfoCreator.FromMemberInfo(mi);
             if (val.ColumnName == "Ext")
             {
                 val.IgnoreColumn = true;
@@ -144,7 +144,7 @@ namespace Petal.Framework
         }
 
 
-        public NPocoDB(string conn = "basis") : base(ConfigHelper.GetValue($"db:{conn}"), DatabaseType.MySQL, MySqlClientFactory.Instance)
+        public NPocoDB(string conn = "basis") : base(ConfigHelper.GetValue($"db:{conn}"), NPoco.DatabaseType.MySQL, MySqlClientFactory.Instance)
         {
             PocoDataFactory = new CustomPocoDataFactory(Mappers);
         }

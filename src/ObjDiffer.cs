@@ -12,8 +12,7 @@ public class DiffEntry
 public static class ObjDiffer
 {
     /// <summary>
-    /// Only properties of pre are compared. A property missing from curr makes currVal null, and
-    /// ToString on it will throw.
+    /// Only properties of pre are compared. A property missing from curr gives ValNew null.
     /// </summary>
     public static List<DiffEntry> Diff(object pre, object curr, params string[] exclude)
     {
@@ -34,7 +33,7 @@ public static class ObjDiffer
                 {
                     Prop = prop.Key,
                     ValPre = preVal.ToString(),
-                    ValNew = currVal.ToString(),
+                    ValNew = currVal?.ToString(),
                 });
             }
         }

@@ -1,4 +1,5 @@
 using NPoco;
+using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
@@ -121,6 +122,46 @@ namespace Petal.Framework
         /// 导出参数 动态选择导出列 `,`，分割
         /// </summary>
         public string ExportProp { get; set; }
+    }
+    /// <summary>
+    /// 带表达式树条件的查询参数
+    /// </summary>
+    public class Para<T> : Para
+    {
+        private Expression<Func<T, bool>> _filter;
+        private Expression<Func<T, bool>> _builtFilter;
+
+        public Expression<Func<T, bool>> Filter { get; set; }
+
+        /// <summary>
+        /// 把动态查询条件（Parse、Querys、Exss）AND到Filter上；再次调用时从调用方的Filter重新构建，条件不会重复
+        /// </summary>
+        public void BuildExpression()
+        {
+            _filter = Filter != null && Filter == _builtFilter ? _filter : Filter;
+            var filter = _filter;
+            if (!string.IsNullOrEmpty(Parse))
+            {
+                filter = filter.And(Parse);
+            }
+
+            foreach (var que in Querys?.Ques ?? new List<string>())
+            {
+                filter = filter.And(que, Querys.Vals?.ToArray() ?? new object[0]);
+            }
+
+            if (!string.IsNullOrEmpty(Exss))
+            {
+                foreach (var exss in JsonConvert.DeserializeObject<List<DynamicExss>>(Exss))
+                {
+                    var vals = exss.Values.Select(t => t?.ToString()).ToArray();
+                    var lambda = string.Join(" || ", vals.Select((t, i) => $"{exss.Key}.Contains(@{i})"));
+                    filter = filter.And($"({lambda})", vals);
+                }
+            }
+
+            Filter = _builtFilter = filter;
+        }
     }
     public class DynamicLinq
     {

@@ -23,14 +23,13 @@ public class ParallelHelper<T>
 
     public bool IsCanRun(T val)
     {
-        // Check then add is not atomic, and TryAdd does not refresh an expired entry, so the old
-        // timestamp stays.
+        // Check then set is not atomic; the mark is renewed whenever the key is let run.
         if (runList.TryGetValue(val, out var value) && value.AddMinutes(_lockMin) > DateTime.Now)
         {
             return false;
         }
 
-        runList.TryAdd(val, DateTime.Now);
+        runList[val] = DateTime.Now;
         return true;
     }
 

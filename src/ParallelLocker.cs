@@ -23,7 +23,7 @@ public class ParallelLocker
         var t = time ?? _lockMin;
         if (!runList.TryGetValue(val, out var value) || value.AddMinutes(t) < DateTime.Now)
         {
-            runList.TryAdd(val, DateTime.Now);
+            runList[val] = DateTime.Now;
             handler();
             // If the handler throws, the key stays locked until t minutes pass.
             runList.TryRemove(val, out var rm);

@@ -13,7 +13,7 @@ namespace Petal.Framework
     public class QueueConsume<T> : IDisposable
     {
         private readonly Task _consumeTask;
-        private readonly BlockingCollection<T> _queue = new BlockingCollection<T>();
+        private readonly BlockingCollection<T> _queue;
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
         //消费函数
         private readonly Func<List<T>, Task> _consumeAction;
@@ -22,13 +22,18 @@ namespace Petal.Framework
         /// grouped while single items are not held back.
         /// </summary>
         private const int BatchSize = 100; // 定义批量获取数据的大小
+        private readonly int _batchSize;
         /// <summary>
         /// 构造函数
         /// </summary>
         /// <param name="consumeAction">批量消费函数</param>
-        public QueueConsume(Func<List<T>, Task> consumeAction)
+        /// <param name="batchSize">批量大小</param>
+        /// <param name="capacity">队列容量，0为不限</param>
+        public QueueConsume(Func<List<T>, Task> consumeAction, int batchSize = BatchSize, int capacity = 0)
         {
             this._consumeAction = consumeAction;
+            this._batchSize = batchSize;
+            this._queue = capacity > 0 ? new BlockingCollection<T>(capacity) : new BlockingCollection<T>();
             this._consumeTask = Task.Run(ConsumeLoop);
         }
 
@@ -58,7 +63,7 @@ namespace Petal.Framework
                     if (this._queue.TryTake(out T item, 1000, this._cts.Token))
                     {
                         batch.Add(item);
-                        if (batch.Count >= BatchSize ||
+                        if (batch.Count >= this._batchSize ||
                             this._queue.Count == 0)
                         {
                             await this.ProcessBatch(batch);
