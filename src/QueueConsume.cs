@@ -18,7 +18,7 @@ namespace Petal.Framework
         //消费函数
         private readonly Func<List<T>, Task> _consumeAction;
         /// <summary>
-        /// A batch is handed on when it reaches 100 items or the queue becomes empty, so bursts are
+        /// A batch is handed on when it reaches the batch size (100 by default) or the queue becomes empty, so bursts are
         /// grouped while single items are not held back.
         /// </summary>
         private const int BatchSize = 100; // 定义批量获取数据的大小
