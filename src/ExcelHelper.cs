@@ -82,10 +82,7 @@ namespace Petal.Framework
                     string key = dataColList[col].Key;
 
                     //key需要适配jobj中的命名,驼峰命名需要转换
-                    if (!jobj.TryGetValue(key, StringComparison.CurrentCultureIgnoreCase, out JToken val))
-                    {
-                        val = GetPathValue(jobj, key);
-                    }
+                    JToken val = GetKeyValue(jobj, key);
 
                     // The cell is placed by the column's ColIndex rather than the loop index, so
                     // data lines up with sub-columns under merged headers.
@@ -159,8 +156,7 @@ namespace Petal.Framework
                 var pasObj = JObject.FromObject(data[dataIndex]);
                 // The first column's key is looked up as the cells are filled: case-insensitively,
                 // then by dotted path.
-                var key = dataColList[0].Key;
-                var itemVal = (pasObj.TryGetValue(key, StringComparison.CurrentCultureIgnoreCase, out JToken val) ? val : GetPathValue(pasObj, key))?.ToString() ?? ""; //第一列数据
+                var itemVal = GetKeyValue(pasObj, dataColList[0].Key)?.ToString() ?? ""; //第一列数据
                 if (dataIndex == 0)
                 {
                     firstItemVal = itemVal;
@@ -200,6 +196,14 @@ namespace Petal.Framework
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// 按key取值：先忽略大小写匹配，再按点号路径取子对象的值
+        /// </summary>
+        private static JToken GetKeyValue(JObject obj, string key)
+        {
+            return obj.TryGetValue(key, StringComparison.CurrentCultureIgnoreCase, out JToken val) ? val : GetPathValue(obj, key);
         }
 
         /// <summary>
