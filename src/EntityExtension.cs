@@ -108,6 +108,10 @@ public static class EntityExtension
                 // A missing parent makes the path start fresh at this item's ID.
                 item.Path = parent?.Path + item.ID + "/";
                 works.Update(item, t => t.Path);
+                if (item.ID == data.ID)
+                {
+                    data.Path = item.Path;
+                }
             }
         }
     }

@@ -177,7 +177,11 @@ namespace Petal.Framework
                 {
                     jobj[failColName] = result.Message;
                 }
-                data = jobj.ToObject<T>();
+                // 转换失败的值保留默认值，不中断导入
+                data = jobj.ToObject<T>(JsonSerializer.Create(new JsonSerializerSettings
+                {
+                    Error = (sender, args) => args.ErrorContext.Handled = true
+                }));
 
                 if (result.IsSucc)
                 {

@@ -146,7 +146,8 @@ public class DbTests
         var root = new Dept { Name = "Root" };
         _works.SaveTree(root, 1);
         var child = new Dept { Name = "Child", ParentID = root.ID };
-        _works.SaveTree(child, 1);
+        var saved = (Dept)_works.SaveTree(child, 1).Data;
+        Assert.Equal($"{root.ID}/{child.ID}/", saved.Path);
         var grand = new Dept { Name = "Grand", ParentID = child.ID };
         _works.SaveTree(grand, 1);
         Assert.Equal([$"{root.ID}/", $"{root.ID}/{child.ID}/", $"{root.ID}/{child.ID}/{grand.ID}/"], Paths());
@@ -157,9 +158,9 @@ public class DbTests
 
         var other = new Dept { Name = "Other" };
         _works.SaveTree(other, 1);
-        var moved = _works.SingleById<Dept>(child.ID);
-        moved.ParentID = other.ID;
-        _works.SaveTree(moved, 1);
+        child.ParentID = other.ID;
+        _works.SaveTree(child, 1);
+        Assert.Equal($"{other.ID}/{child.ID}/", child.Path);
         Assert.Equal([$"{root.ID}/", $"{other.ID}/{child.ID}/", $"{other.ID}/{child.ID}/{grand.ID}/", $"{other.ID}/"], Paths());
         item.SetPathName();
         Assert.Equal("Other/Child/Grand", item.PathName);

@@ -92,11 +92,14 @@ public class ExcelTests
     {
         var table = ImportHelper.GetDatas(["姓名", "年龄"], Export(), 1).SheetData;
         var cols = new Dictionary<string, string> { ["Name"] = "姓名", ["Age"] = "年龄" };
+        table.Add(new Dictionary<string, object> { ["姓名"] = "Wang", ["年龄"] = "x" });
         var result = ImportHelper.ConvertExcelToObject<Person>(cols, "Fail", table, (prop, val) =>
-            prop == "Age" && Convert.ToInt32(val) > 120 ? new Result { IsSucc = false, Message = "年龄错误" } : new Result());
+            prop != "Age" || val is double and <= 120
+                ? new Result()
+                : new Result { IsSucc = false, Message = val is double ? "年龄错误" : "年龄不是数字" });
 
         Assert.Equal([("A", 30, null), ("B", 40, null)], result.Item1.Select(t => (t.Name, t.Age, t.Fail)));
-        Assert.Equal(("A", 140, "年龄错误"), (result.Item2.Single().Name, result.Item2[0].Age, result.Item2[0].Fail));
+        Assert.Equal([("A", 140, "年龄错误"), ("Wang", 0, "年龄不是数字")], result.Item2.Select(t => (t.Name, t.Age, t.Fail)));
         Assert.Null(ImportHelper.ConvertExcelToObject<Person>(cols, "Fail", [], (p, v) => new Result()));
     }
 }
