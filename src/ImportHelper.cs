@@ -153,6 +153,11 @@ namespace Petal.Framework
 
             var data = new T();
             var result = new Result { IsSucc = true, Message = "验证成功" };
+            // 转换失败的值保留默认值，不中断导入
+            var serializer = JsonSerializer.Create(new JsonSerializerSettings
+            {
+                Error = (sender, args) => args.ErrorContext.Handled = true
+            });
 
             foreach (var item in table)
             {
@@ -177,11 +182,7 @@ namespace Petal.Framework
                 {
                     jobj[failColName] = result.Message;
                 }
-                // 转换失败的值保留默认值，不中断导入
-                data = jobj.ToObject<T>(JsonSerializer.Create(new JsonSerializerSettings
-                {
-                    Error = (sender, args) => args.ErrorContext.Handled = true
-                }));
+                data = jobj.ToObject<T>(serializer);
 
                 if (result.IsSucc)
                 {
