@@ -91,9 +91,10 @@ public static class EntityExtension
     /// </summary>
     public static void BuildTreePath<T>(this IUnitOfWorks works, T data, List<T> list = null) where T : TreeEntity
     {
-        // A root's path is just "ID/", and a child's path must end in "ParentID/ID/".
+        // A root's path is just "ID/", and a child's path must end in "/ParentID/ID/" or be
+        // "ParentID/ID/", so a parent ID that is only the tail of another ID does not match.
         var pathPrefix = data.ParentID == 0 ? "" : data.ParentID + "/";
-        if (data.Path.IsNullOrEmpty() || !data.Path.EndsWith(pathPrefix + data.ID + "/") ||
+        if (data.Path.IsNullOrEmpty() || !("/" + data.Path).EndsWith("/" + pathPrefix + data.ID + "/") ||
             (data.ParentID == 0 && data.Path != data.ID + "/"))
         {
             list = list ?? works.Query<T>();

@@ -15,7 +15,7 @@ public class EnumHelper
     public static List<EnumItem> GetEnumList<T>() where T : Enum
     {
         var enumType = typeof(T);
-        return GetEnumCache(enumType.Name, enumType);
+        return GetEnumCache(enumType.FullName, enumType);
     }
 
     public static List<EnumItem> GetEnumList(string name)
@@ -25,8 +25,8 @@ public class EnumHelper
 
     private static List<EnumItem> GetEnumCache(string name, Type enumType = null)
     {
-        // Keys are lower-case, so lookups by name ignore case; types with the same short name in
-        // different namespaces share one entry.
+        // Keys are lower-case, so lookups by name ignore case; a type is keyed by its full name, so
+        // types with the same short name in different namespaces keep their own entries.
         var key = name.ToLower();
         // An empty list is never trusted as cached, so a failed lookup is retried on every call.
         if (!(EnumCache.TryGetValue(key, out var result) && result.Count > 0))

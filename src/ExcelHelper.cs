@@ -31,8 +31,9 @@ namespace Petal.Framework
             ISheet sheet = workbook.CreateSheet(); //创建工作表
 
             // BuildHead assigns ColIndex to every column and returns the row index of the last
-            // header row, so data rows start one below it: with no subtitle and no merged rows
-            // that is row 3 (title 0, header 1, empty sub-header row 2).
+            // header row, so data rows start one below it: with no subtitle and no merged rows or
+            // grouped columns that is row 2 (title 0, header 1), in place of the empty sub-header
+            // row.
             BuildHead(header, workbook, sheet, out int begin_row_index, out List<ExcelColumn> dataColList);
 
             //样式
@@ -353,9 +354,10 @@ namespace Petal.Framework
                 }
             }
 
-            // When any column merges rows the sub-header row is part of the header, so data starts
-            // one row lower; without it data begins right under the single header row.
-            if (heads.Theads.Exists(t => t.MergeRow > 0))
+            // When any column merges rows or groups columns the sub-header row is part of the
+            // header, so data starts one row lower; without it data begins right under the single
+            // header row.
+            if (heads.Theads.Exists(t => t.MergeRow > 0 || t.MergeCol?.Count > 0))
             {
                 //有行合并
                 begin_row_index = begin_row_index + 1;

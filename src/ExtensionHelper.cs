@@ -165,13 +165,13 @@ public static class ExtensionHelper
     }
 
     /// <summary>
-    /// When T is a value type, a found default value still reports true, because the test is only
-    /// for null.
+    /// Reports whether an element matched, so a found default value of a value type reports true.
     /// </summary>
     public static bool TryFind<T>(this List<T> list, Func<T, bool> filter, out T val)
     {
-        val = list.FirstOrDefault(filter);
-        return val != null;
+        var index = list.FindIndex(t => filter(t));
+        val = index < 0 ? default : list[index];
+        return index >= 0;
     }
 
     #endregion

@@ -36,8 +36,9 @@ namespace Petal.Framework
             if (http != null)
                 return http.GetRequiredService<T>();
 
-            var scope = _root.CreateScope();
-            return scope.ServiceProvider.GetRequiredService<T>();
+            // Outside a request services come from the root provider, so no scope is left
+            // undisposed; use CreateScope for scoped services there.
+            return _root.GetRequiredService<T>();
         }
 
         public static IServiceScope CreateScope()

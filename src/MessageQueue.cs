@@ -67,8 +67,10 @@ public class MessageQueue<T> : BackgroundService
     public override async Task StopAsync(CancellationToken cancellationToken)
     {
         // Completing the writer ends ReadAllAsync once the buffered messages are drained, and
-        // later Enqueue calls fail.
+        // later Enqueue calls fail; the stopping token is cancelled only after the loop has
+        // handled them, or when the host's stop timeout runs out.
         _channel.Writer.Complete();
+        await Task.WhenAny(ExecuteTask ?? Task.CompletedTask, Task.Delay(Timeout.Infinite, cancellationToken));
         await base.StopAsync(cancellationToken);
     }
 }

@@ -81,7 +81,7 @@ namespace Petal.Framework
             return pre;
         }
 
-        static Dictionary<Type, BaseEntityPreAttribute> pres = new();
+        static ConcurrentDictionary<Type, BaseEntityPreAttribute> pres = new();
 
         BaseEntityPreAttribute PreAttr { get; set; }
         static List<string> Cols = new List<string>() { "ID", "UpdatedBy", "UpdatedDate", "Deleted", "CreatedBy", "CreatedDate" }.Select(t => t.ToLower()).ToList();

@@ -23,14 +23,17 @@ public class ParallelHelper<T>
 
     public bool IsCanRun(T val)
     {
-        // Check then set is not atomic; the mark is renewed whenever the key is let run.
-        if (runList.TryGetValue(val, out var value) && value.AddMinutes(_lockMin) > DateTime.Now)
+        // Check and set run under one lock; the mark is renewed whenever the key is let run.
+        lock (runList)
         {
-            return false;
-        }
+            if (runList.TryGetValue(val, out var value) && value.AddMinutes(_lockMin) > DateTime.Now)
+            {
+                return false;
+            }
 
-        runList[val] = DateTime.Now;
-        return true;
+            runList[val] = DateTime.Now;
+            return true;
+        }
     }
 
     public void Runed(T val)

@@ -21,15 +21,20 @@ public class ParallelLocker
     public bool Run(object val, Action handler, int? time = null)
     {
         var t = time ?? _lockMin;
-        if (!runList.TryGetValue(val, out var value) || value.AddMinutes(t) < DateTime.Now)
+        // The check and the mark are taken under one lock, so only one caller runs the handler.
+        lock (runList)
         {
+            if (runList.TryGetValue(val, out var value) && value.AddMinutes(t) >= DateTime.Now)
+            {
+                return false;
+            }
+
             runList[val] = DateTime.Now;
-            handler();
-            // If the handler throws, the key stays locked until t minutes pass.
-            runList.TryRemove(val, out var rm);
-            return true;
         }
 
-        return false;
+        handler();
+        // If the handler throws, the key stays locked until t minutes pass.
+        runList.TryRemove(val, out var rm);
+        return true;
     }
 }

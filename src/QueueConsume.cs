@@ -53,13 +53,13 @@ namespace Petal.Framework
         private async Task ConsumeLoop()
         {
             var batch = new List<T>();
-            while (!this._cts.Token.IsCancellationRequested)
+            while (!this._queue.IsCompleted)
             {
                 try
                 {
                     // The one-second wait means a partial batch left after a failed take is
-                    // flushed within about a second, and cancellation is noticed even when the
-                    // queue is idle.
+                    // flushed within about a second; once Dispose completes adding, the take
+                    // returns at once and the loop ends when the queue is empty.
                     if (this._queue.TryTake(out T item, 1000, this._cts.Token))
                     {
                         batch.Add(item);
@@ -113,10 +113,11 @@ namespace Petal.Framework
         /// <summary>
         /// 释放资源
         /// </summary>
-        public async void Dispose()
+        public void Dispose()
         {
-            this._cts.Cancel();
-            await this._consumeTask;
+            // Items already queued are still taken and processed before Dispose returns.
+            this._queue.CompleteAdding();
+            this._consumeTask.Wait();
             this._queue.Dispose();
             this._cts.Dispose();
         }

@@ -116,7 +116,7 @@ namespace Petal.Framework
 
     /// <summary>
     /// Bits from the low end: 6-bit counter, 8-bit sequence, 4-bit worker, then the timestamp at
-    /// bit 18, 53 bits in all.
+    /// bit 18, 63 bits in all.
     /// </summary>
     public class ShortSnowID
     {
@@ -124,7 +124,7 @@ namespace Petal.Framework
         private const int SequenceBits = 8;    // 序列号位数
         private const int WorkerIdBits = 4;    // 机器id位数
         private const int RandomBits = 6;      // 随机数位数
-        private const int TimestampBits = 35;     // 时间戳位数
+        private const int TimestampBits = 45;     // 时间戳位数
         /// <summary>
         /// -1L ^ (-1L &lt;&lt; 4) leaves the low 4 bits set, so MaxWorkerId is 15 and MaxSequence
         /// (8 bits) is 255.
@@ -132,7 +132,7 @@ namespace Petal.Framework
         private const long MaxWorkerId = -1L ^ (-1L << WorkerIdBits);
         private const long MaxSequence = -1L ^ (-1L << SequenceBits);
         /// <summary>
-        /// 35 bits of milliseconds span about 398 days (2^35 ms); after that the masked value
+        /// 45 bits of milliseconds span about 1115 years (2^45 ms); after that the masked value
         /// starts again from zero.
         /// </summary>
         private const long TimestampMask = -1L ^ (-1L << TimestampBits);

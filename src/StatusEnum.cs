@@ -11,11 +11,11 @@ namespace Petal.Framework
         /// 正常
         /// </summary>
         [Description("正常")]
-        Disable = 0,
+        Normal = 0,
         /// <summary>
         /// 锁定
         /// </summary>
         [Description("停用")]
-        Normal = 1
+        Disable = 1
     }
 }

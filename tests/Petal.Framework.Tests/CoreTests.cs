@@ -39,7 +39,7 @@ public class CoreTests
         entity.SetBase(5);
         Assert.Equal((3, 5, created), (entity.CreatedBy, entity.UpdatedBy, entity.CreatedDate));
 
-        entity.SetExt("k", 1).SetEnum<StatusEnum>("s", 1).SetEnum("t", StatusEnum.Disable)
+        entity.SetExt("k", 1).SetEnum<StatusEnum>("s", 1).SetEnum("t", StatusEnum.Normal)
             .SetEnum<StatusEnum>("n", (StatusEnum?) null);
         Assert.Equal(1, (int) entity.Ext["k"]);
         Assert.Equal("停用", (string) entity.Ext["s"]);
@@ -47,16 +47,22 @@ public class CoreTests
         Assert.Null(entity.Ext["n"]);
     }
 
+    public static class Other
+    {
+        public enum StatusEnum { On = 3 }
+    }
+
     [Fact]
     public void EnumHelperReadsDescriptions()
     {
         Assert.Equal(["正常", "停用"], EnumHelper.GetEnumList<StatusEnum>().Select(t => t.Name));
+        Assert.Equal([3], EnumHelper.GetEnumList<Other.StatusEnum>().Select(t => t.Value));
         Assert.Equal(2, EnumHelper.GetEnumList("Petal.Framework.StatusEnum, Petal.Framework").Count);
         Assert.Empty(EnumHelper.GetEnumList("NoSuchEnum"));
         Assert.Equal("停用", EnumHelper.GetEnumDesc<StatusEnum>(1));
         Assert.Null(EnumHelper.GetEnumDesc<StatusEnum>(7));
         Assert.Equal(0, EnumHelper.GetEnumValue<StatusEnum>("正常"));
-        Assert.Equal(StatusEnum.Normal, EnumHelper.GetEnum<StatusEnum>("停用"));
+        Assert.Equal(StatusEnum.Disable, EnumHelper.GetEnum<StatusEnum>("停用"));
         Assert.Null(EnumHelper.GetEnum<StatusEnum>("x"));
     }
 
@@ -145,6 +151,8 @@ public class CoreTests
         var snowIds = Enumerable.Range(0, 2000).Select(_ => snow.NextID()).ToList();
         Assert.Equal(2000, snowIds.Distinct().Count());
         Assert.All(snowIds, t => Assert.Equal(15, (t >> 14) & 15));
+        var ms = (long) (DateTime.UtcNow - new DateTime(2025, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+        Assert.InRange(snowIds[^1] >> 18, ms - 60000, ms);
         Assert.Throws<ArgumentException>(() => new ShortSnowID(16));
     }
 

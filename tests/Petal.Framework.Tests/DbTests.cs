@@ -156,6 +156,8 @@ public class DbTests
         item.SetPathName();
         Assert.Equal("Root/Child/Grand", item.PathName);
 
+        // Other gets ID 11, whose tail is root's ID 1.
+        _works.Execute("ALTER TABLE t_dept AUTO_INCREMENT = 11");
         var other = new Dept { Name = "Other" };
         _works.SaveTree(other, 1);
         child.ParentID = other.ID;
@@ -164,6 +166,10 @@ public class DbTests
         Assert.Equal([$"{root.ID}/", $"{other.ID}/{child.ID}/", $"{other.ID}/{child.ID}/{grand.ID}/", $"{other.ID}/"], Paths());
         item.SetPathName();
         Assert.Equal("Other/Child/Grand", item.PathName);
+
+        child.ParentID = root.ID;
+        _works.SaveTree(child, 1);
+        Assert.Equal($"{root.ID}/{child.ID}/{grand.ID}/", Paths()[2]);
     }
 
     private List<string> Paths() => _works.Fetch<Dept>("ORDER BY ID").Select(t => t.Path).ToList();

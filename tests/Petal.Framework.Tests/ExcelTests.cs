@@ -60,6 +60,19 @@ public class ExcelTests
     }
 
     [Fact]
+    public void GroupedColumnsKeepTheirSubHeaderRow()
+    {
+        var header = new ExcelHeader("人员");
+        header.Add("姓名", "Name");
+        var group = header.Add("信息", null);
+        group.Add("年龄", "Age");
+        group.Add("部门", "Dept.Name");
+        var sheet = new XSSFWorkbook(ExcelHelper.BuildExcel(header, People)).GetSheetAt(0);
+        Assert.Equal("年龄", sheet.GetRow(2).GetCell(1).StringCellValue);
+        Assert.Equal("A", sheet.GetRow(3).GetCell(0).StringCellValue);
+    }
+
+    [Fact]
     public void MergeCellLooksUpFirstKeyAsCellsAreFilled()
     {
         var sheet = new XSSFWorkbook(Export("name", true)).GetSheetAt(0);

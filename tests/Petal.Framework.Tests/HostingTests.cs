@@ -17,7 +17,7 @@ public class ListLogger : ILogger
 
     static ListLogger()
     {
-        IocManager.Init(new ServiceCollection().AddSingleton<ILogger>(Instance));
+        IocManager.Init(new ServiceCollection().AddSingleton<ILogger>(Instance).AddScoped<ListLogger>());
     }
 
     public static void Init()
@@ -46,6 +46,8 @@ public class HostingTests
         Assert.Contains("Error: bad boom", ListLogger.Instance.Lines);
         using var scope = IocManager.CreateScope();
         Assert.Same(ListLogger.Instance, scope.ServiceProvider.GetService<ILogger>());
+        // Outside a request no scope is made per call, so a scoped service is the same each time.
+        Assert.Same(IocManager.GetService<ListLogger>(), IocManager.GetService<ListLogger>());
     }
 
     [Fact]
@@ -57,6 +59,7 @@ public class HostingTests
         {
             batches.Enqueue(batch.ToList());
             if (batch.Contains(3)) throw new InvalidOperationException("batch failed");
+            if (batch.Contains(9)) Thread.Sleep(100);
             return Task.CompletedTask;
         }, 3, 100);
         for (var i = 1; i <= 8; i++) queue.Enqueue(i);
@@ -66,30 +69,33 @@ public class HostingTests
         Assert.All(batches, t => Assert.InRange(t.Count, 1, 3));
         // A failing batch is logged and the later ones still come.
         Assert.Contains(ListLogger.Instance.Lines, t => t.Contains("批量出错") && t.EndsWith("batch failed"));
+
+        // Dispose returns once the items still queued are processed.
+        for (var i = 9; i <= 12; i++) queue.Enqueue(i);
+        queue.Dispose();
+        Assert.Equal(Enumerable.Range(1, 12), batches.SelectMany(t => t));
     }
 
     [Fact]
     public async Task MessageQueueRunsInGenericHost()
     {
         var got = new ConcurrentQueue<string>();
-        var done = new TaskCompletionSource();
         var builder = Host.CreateApplicationBuilder();
-        builder.Services.AddMessageQueue<string>((message, services, token) =>
+        builder.Services.AddMessageQueue<string>(async (message, services, token) =>
         {
             Assert.NotNull(services.GetService<MessageQueue<string>>());
+            await Task.Delay(10, token);
             if (message == "bad") throw new InvalidOperationException();
             got.Enqueue(message);
-            if (message == "b") done.SetResult();
-            return Task.CompletedTask;
         });
         using var host = builder.Build();
-        await host.StartAsync();
-
         var queue = host.Services.GetRequiredService<MessageQueue<string>>();
         queue.Enqueue("a");
         queue.Enqueue("bad");
         queue.Enqueue("b");
-        await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        // Messages still buffered when the host stops are handled before the token is cancelled.
+        await host.StartAsync();
         await host.StopAsync();
         Assert.Equal(["a", "b"], got);
     }
