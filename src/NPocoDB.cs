@@ -13,8 +13,6 @@ using NPoco.FluentMappings;
 using NPoco.Linq;
 using Petal.Framework;
 using Petal.Interface;
-using IPoco = NPoco;
-using PocoDataBuilder = NPoco.PocoDataBuilder;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 
@@ -173,12 +171,12 @@ namespace Petal.Framework
             object[] pas = BuildWhere(para, out var strWhere, out var pocoData);
             if (para.IsPage)
             {
-                var _Data = Page<T>(para.PageIndex, para.PageSize, strWhere + CheckOrderKey(para.OrderKey), pas);
+                var page = Page<T>(para.PageIndex, para.PageSize, strWhere + CheckOrderKey(para.OrderKey), pas);
                 var pager = new Pager<T>()
                 {
-                    Items = _Data.Items,
-                    TotalItems = _Data.TotalItems,
-                    TotalPages = _Data.TotalPages
+                    Items = page.Items,
+                    TotalItems = page.TotalItems,
+                    TotalPages = page.TotalPages
                 };
                 return pager;
             }
@@ -204,12 +202,12 @@ namespace Petal.Framework
             string sqlSelect = "SELECT * FROM " + pocoData.TableInfo.TableName + " ";
             if (para.IsPage)
             {
-                var _Data = Page<R>(para.PageIndex, para.PageSize, sqlSelect + strWhere + CheckOrderKey(para.OrderKey), pas);
+                var page = Page<R>(para.PageIndex, para.PageSize, sqlSelect + strWhere + CheckOrderKey(para.OrderKey), pas);
                 var pager = new Pager<R>()
                 {
-                    Items = _Data.Items,
-                    TotalItems = _Data.TotalItems,
-                    TotalPages = _Data.TotalPages
+                    Items = page.Items,
+                    TotalItems = page.TotalItems,
+                    TotalPages = page.TotalPages
                 };
                 return pager;
             }
