@@ -148,16 +148,16 @@ namespace Petal.Framework
         {
             // Merging only ever looks at the first data column; region rows are sheet row numbers,
             // offset by the given start row.
-            var repStrList = new List<CellRangeAddress>();
+            var mergeRegions = new List<CellRangeAddress>();
 
             int merge_row_begin_index = begin_row_index;
             string firstItemVal = "";
             for (int dataIndex = 0; dataIndex < data.Count; dataIndex++)
             {
-                var pasObj = JObject.FromObject(data[dataIndex]);
+                var jobj = JObject.FromObject(data[dataIndex]);
                 // The first column's key is looked up as the cells are filled: case-insensitively,
                 // then by dotted path.
-                var itemVal = GetKeyValue(pasObj, dataColList[0].Key)?.ToString() ?? ""; //第一列数据
+                var itemVal = GetKeyValue(jobj, dataColList[0].Key)?.ToString() ?? ""; //第一列数据
                 if (dataIndex == 0)
                 {
                     firstItemVal = itemVal;
@@ -171,7 +171,7 @@ namespace Petal.Framework
                     if (merge_row_end_index - merge_row_begin_index > 1)
                     {
                         var region = new CellRangeAddress(merge_row_begin_index, merge_row_end_index - 1, 0, 0);
-                        repStrList.Add(region);
+                        mergeRegions.Add(region);
                     }
                     // On a change the new run begins at the changed row; at the end with an equal
                     // value the offset of 1 moves past the data, so nothing further is merged.
@@ -180,9 +180,9 @@ namespace Petal.Framework
                 }
             }
 
-            for (int i = 0; i < repStrList.Count; i++)
+            for (int i = 0; i < mergeRegions.Count; i++)
             {
-                var item = repStrList[i];
+                var item = mergeRegions[i];
                 sheet.AddMergedRegion(item);
                 var row = sheet.GetRow(item.FirstRow);
                 if (row != null)
@@ -281,10 +281,9 @@ namespace Petal.Framework
             XSSFCellStyle head_style = (XSSFCellStyle)workbook.CreateCellStyle();
             head_style.VerticalAlignment = VerticalAlignment.Center;  //上下居中
             head_style.Alignment = HorizontalAlignment.Center;  //标题文字居中 
-            // 54 is an indexed palette colour, not an RGB value.
-            head_style.FillForegroundColor = (short)54; //列头的背景颜色
+            head_style.FillForegroundColor = HSSFColor.BlueGrey.Index; //列头的背景颜色
             head_style.FillPattern = FillPattern.SolidForeground;
-            head_style.BorderDiagonalColor = (short)800;
+            head_style.BorderDiagonalColor = 800;
             head_style.SetFont(headFont);
             head_style.BorderBottom = BorderStyle.Thin;
             head_style.BorderLeft = BorderStyle.Thin;
@@ -421,7 +420,7 @@ namespace Petal.Framework
                     // Date-formatted numbers are returned as short date strings in the current
                     // culture, not as DateTime.
                     if (DateUtil.IsCellDateFormatted(cell))
-                        return (cell.DateCellValue)?.ToShortDateString();
+                        return cell.DateCellValue?.ToShortDateString();
                     else
                         return cell.NumericCellValue;
                 case CellType.Boolean:
@@ -530,7 +529,7 @@ namespace Petal.Framework
         /// <summary>
         /// excel对齐方式 Center=2
         /// </summary>
-        public int Alignment { get; set; } = 2;
+        public int Alignment { get; set; } = (int)HorizontalAlignment.Center;
 
         public ExcelHeader() { }
         public ExcelHeader(string title)
