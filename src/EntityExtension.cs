@@ -24,8 +24,7 @@ public static class EntityExtension
     /// </summary>
     public static string BuildPathName<T>(List<T> list, T data) where T : TreeEntity
     {
-        var entity = data as TreeEntity;
-        entity.PathName = data.Path?.IntSplit("/")
+        data.PathName = data.Path?.IntSplit("/")
             .Select(t => list.FirstOrDefault(g => g.ID == t)?.Name).ToJoin("/");
         return data.PathName;
     }
@@ -38,8 +37,7 @@ public static class EntityExtension
     {
         foreach (var item in list)
         {
-            var entity = item as TreeEntity;
-            entity.PathName = item.Path?.IntSplit("/")
+            item.PathName = item.Path?.IntSplit("/")
                 .Select(t => list.FirstOrDefault(g => g.ID == t)?.Name).ToJoin("/");
         }
 
@@ -99,11 +97,11 @@ public static class EntityExtension
         {
             list = list ?? works.Query<T>();
             // The filter uses the old path, so descendants are found before any path is rewritten.
-            var muList = list.Where(t => t.ID == data.ID || t.ParentID == data.ID ||
+            var subtree = list.Where(t => t.ID == data.ID || t.ParentID == data.ID ||
                                          (!data.Path.IsNullOrEmpty() && !t.Path.IsNullOrEmpty() &&
                                           t.Path.StartsWith(data.Path)))
                 .OrderBy(t => t.Path);
-            foreach (var item in muList)
+            foreach (var item in subtree)
             {
                 var parent = list.FirstOrDefault(t => t.ID == item.ParentID);
                 // A missing parent makes the path start fresh at this item's ID.

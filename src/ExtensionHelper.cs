@@ -139,8 +139,7 @@ public static class ExtensionHelper
 
     public static Result ToPageResult<T>(this Pager<T> pager, Func<T, object> action)
     {
-        var res = pager.ConvertPage(action).ToResult();
-        return res;
+        return pager.ConvertPage(action).ToResult();
     }
 
     public static Expression<Func<T, bool>> And<T>(this Expression<Func<T, bool>> filter, string lambda,
