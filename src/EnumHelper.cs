@@ -52,7 +52,7 @@ public class EnumHelper
                         //获得枚举value值
                         var value = (int) enumType.InvokeMember(
                             fieldInfo.Name,
-                            System.Reflection.BindingFlags.GetField,
+                            BindingFlags.GetField,
                             null, null, null
                         );
                         list.Add(new EnumItem

@@ -19,6 +19,6 @@ namespace Petal.Framework
         /// </summary>
         void RemoveBy(System.Func<string, bool> pattern);
         void Clear();
-        void UseObserver(IObserver _sysc, string _channel);
+        void UseObserver(IObserver observer, string channel);
     }
 }

@@ -80,11 +80,11 @@ namespace Petal.Framework
                     // as legacy .xls.
                     _workbook = new XSSFWorkbook(stream, false);//文件使用NPOI中的XSSFWorkbook打开文件流
                 }
-                catch (Exception v)
+                catch (Exception xlsxError)
                 {
                     stream.Seek(0, SeekOrigin.Begin);
                     _workbook = new HSSFWorkbook(stream);//2007版本具体到03或07的版本未知，因此用03版本，可能会出现错误
-                    Console.WriteLine("尝试使用HSSFWorkbook加载文件，结果：" + v.Message);
+                    Console.WriteLine("尝试使用HSSFWorkbook加载文件，结果：" + xlsxError.Message);
                 }
             }
             catch (Exception ex)

@@ -61,21 +61,21 @@ namespace Petal.Framework
         /// Resolved on each access. GetService throws, and does not return null, when IocManager is
         /// uninitialised or no non-generic ILogger is registered.
         /// </summary>
-        private static Microsoft.Extensions.Logging.ILogger Loger
+        private static Microsoft.Extensions.Logging.ILogger Logger
             => IocManager.GetService<Microsoft.Extensions.Logging.ILogger>();
 
         public static void Error(Exception ex, string message = null)
-            => Loger?.LogError(ex, message);
+            => Logger?.LogError(ex, message);
 
         public static void Error(string message)
-            => Loger?.LogError(message);
+            => Logger?.LogError(message);
 
 
         public static void Info(string message, params object[] args)
-            => Loger?.LogInformation(message, args);
+            => Logger?.LogInformation(message, args);
 
         public static void Info(string message)
-            => Loger?.LogInformation(message);
+            => Logger?.LogInformation(message);
 
     }
 }

@@ -28,9 +28,9 @@ public static class MapHelper
         return from.Adapt<T1, T2>();
     }
 
-    public static TDesc MapTo<TDesc>(this object from)
+    public static TDest MapTo<TDest>(this object from)
     {
-        return from.Adapt<TDesc>();
+        return from.Adapt<TDest>();
     }
 
     public static TDest MapTo<TSource, TDest>(this TSource from, TDest to)

@@ -38,6 +38,6 @@ public class ParallelHelper<T>
 
     public void Runed(T val)
     {
-        runList.TryRemove(val, out var time);
+        runList.TryRemove(val, out _);
     }
 }

@@ -34,7 +34,7 @@ public class ParallelLocker
 
         handler();
         // If the handler throws, the key stays locked until t minutes pass.
-        runList.TryRemove(val, out var rm);
+        runList.TryRemove(val, out _);
         return true;
     }
 }
